@@ -1,0 +1,6 @@
+namespace OptionalLib
+{
+    public class Feature
+    {
+    }
+}
