@@ -51,6 +51,27 @@ namespace SDG.Unturned
         public static List<SteamPlayer> clients { get; } = new();
 
         /// <summary>
+        /// Stand-in only: a player connects at that position, with its input and its gun and throwable.
+        /// </summary>
+        public static SteamPlayer connect(string characterName, Vector3 position)
+        {
+            var body = new GameObject(characterName);
+            body.transform.position = position;
+            Player player = body.AddComponent<Player>();
+            var client = new SteamPlayer
+            {
+                playerID = new SteamPlayerID { characterName = characterName, steamID = new CSteamID(76561198000000001UL + (ulong)clients.Count) },
+                player = player
+            };
+            player.channel.owner = client;
+            body.AddComponent<PlayerInput>().player = player;
+            body.AddComponent<UseableGun>().player = player;
+            body.AddComponent<UseableThrowable>().player = player;
+            clients.Add(client);
+            return client;
+        }
+
+        /// <summary>
         /// Frames counted over the last second.
         /// </summary>
         public static int debugUPS { get; private set; }
@@ -115,8 +136,22 @@ namespace SDG.Unturned
 
     public class PlayerInput : PlayerCaller
     {
+        private readonly Queue<Action> queued = new();
+
+        /// <summary>
+        /// Stand-in only: an action of this player, carried out in its next FixedUpdate.
+        /// </summary>
+        public void queue(Action action)
+        {
+            queued.Enqueue(action);
+        }
+
         private void FixedUpdate()
         {
+            while (queued.Count > 0)
+            {
+                queued.Dequeue()();
+            }
         }
     }
 
@@ -128,11 +163,58 @@ namespace SDG.Unturned
     public class UseableGun : Useable
     {
         public static event Action<UseableGun, GameObject> onProjectileSpawned;
+
+        /// <summary>
+        /// Stand-in only: fires a projectile that flies `seconds`, then explodes with `radius`.
+        /// </summary>
+        public void fire(float seconds, float radius)
+        {
+            onProjectileSpawned?.Invoke(this, Explosive.Launch(player, "Gun", seconds, radius));
+        }
     }
 
     public class UseableThrowable : Useable
     {
         public static event Action<UseableThrowable, GameObject> onThrowableSpawned;
+
+        /// <summary>
+        /// Stand-in only: throws a grenade that flies `seconds`, then explodes with `radius`.
+        /// </summary>
+        public void toss(float seconds, float radius)
+        {
+            onThrowableSpawned?.Invoke(this, Explosive.Launch(player, "Grenade", seconds, radius));
+        }
+    }
+
+    /// <summary>
+    /// What flies: it lands when its delayed destroy is due and explodes at the thrower's position.
+    /// </summary>
+    internal class Explosive : MonoBehaviour
+    {
+        private Player thrower;
+        private float radius;
+
+        internal static GameObject Launch(Player thrower, string item, float seconds, float radius)
+        {
+            thrower.equipment.asset = new ItemAsset { FriendlyName = item };
+            var flying = new GameObject(item);
+            Explosive explosive = flying.AddComponent<Explosive>();
+            explosive.thrower = thrower;
+            explosive.radius = radius;
+            Destroy(flying, seconds);
+            return flying;
+        }
+
+        private void OnDestroy()
+        {
+            var parameters = new ExplosionParameters
+            {
+                point = thrower.transform.position,
+                killer = thrower.channel.owner.playerID.steamID,
+                damageRadius = radius
+            };
+            DamageTool.explode(parameters, out _);
+        }
     }
 
     public enum EPlayerKill
@@ -150,9 +232,19 @@ namespace SDG.Unturned
 
     public static class DamageTool
     {
+        /// <summary>
+        /// A kill for each player within the radius of the point.
+        /// </summary>
         public static void explode(ExplosionParameters parameters, out List<EPlayerKill> kills)
         {
             kills = new List<EPlayerKill>();
+            foreach (SteamPlayer client in Provider.clients)
+            {
+                if (Vector3.Distance(client.player.transform.position, parameters.point) <= parameters.damageRadius)
+                {
+                    kills.Add(EPlayerKill.PLAYER);
+                }
+            }
         }
     }
 }

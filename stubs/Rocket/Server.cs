@@ -2,11 +2,14 @@
 // loads the plugins, runs frames on the main thread and carries out the console lines it reads.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Rocket.API;
 using Rocket.Core;
 using SDG.Unturned;
+using UnityEngine;
 using UnityEngine.LowLevel;
 
 namespace Rocket.Unturned
@@ -18,8 +21,18 @@ namespace Rocket.Unturned
     {
     }
 
+    /// <summary>
+    /// A joined player as a command's caller, with the permissions it joined with.
+    /// </summary>
+    internal sealed class UnturnedPlayer : IRocketPlayer
+    {
+        public SteamPlayer SteamPlayer;
+        public string[] Permissions;
+    }
+
     internal static class Server
     {
+        private static readonly Dictionary<string, UnturnedPlayer> players = new();
         /// <summary>
         /// Lines read from standard input, handed to the main thread.
         /// </summary>
@@ -77,8 +90,41 @@ namespace Rocket.Unturned
                     R.Plugins.UnloadPlugins();
                     running = false;
                     return;
+                case "join":
+                    players[words[1]] = new UnturnedPlayer
+                    {
+                        SteamPlayer = Provider.connect(words[1], new Vector3(Number(words[2]), Number(words[3]), Number(words[4]))),
+                        Permissions = words.Skip(5).ToArray()
+                    };
+                    Console.WriteLine(words[1] + " joined.");
+                    return;
             }
-            Execute(new ConsolePlayer(), words);
+            bool playerLine = words.Length > 1 && (words[1] == "fire" || words[1] == "throw" || words[1].StartsWith("/"));
+            if (!playerLine)
+            {
+                Execute(new ConsolePlayer(), words);
+            }
+            else if (!players.TryGetValue(words[0], out UnturnedPlayer caller))
+            {
+                Console.WriteLine($"No player named {words[0]} has joined.");
+            }
+            else if (words[1].StartsWith("/"))
+            {
+                Execute(caller, new[] { words[1].Substring(1) }.Concat(words.Skip(2)).ToArray());
+            }
+            else
+            {
+                GameObject body = caller.SteamPlayer.player.gameObject;
+                float seconds = Number(words[2]), radius = Number(words[3]);
+                body.GetComponent<PlayerInput>().queue(words[1] == "fire"
+                    ? () => body.GetComponent<UseableGun>().fire(seconds, radius)
+                    : () => body.GetComponent<UseableThrowable>().toss(seconds, radius));
+            }
+        }
+
+        private static float Number(string word)
+        {
+            return float.Parse(word, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -92,6 +138,11 @@ namespace Rocket.Unturned
             if (command == null)
             {
                 Console.WriteLine("Unknown command: " + words[0]);
+                return;
+            }
+            if (caller is UnturnedPlayer player && (command.AllowedCaller == AllowedCaller.Console || !command.Permissions.Intersect(player.Permissions).Any()))
+            {
+                Console.WriteLine($"[to {player.SteamPlayer.playerID.characterName}] You are not allowed to run /{command.Name}.");
                 return;
             }
             command.Execute(caller, words.Skip(1).ToArray());

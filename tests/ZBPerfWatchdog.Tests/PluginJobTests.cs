@@ -11,6 +11,21 @@ namespace ZBPerfWatchdog.Tests
     [Collection("server")]
     public class PluginJobTests
     {
+        /// <summary>
+        /// BusyPlugin's Update takes 30 ms a frame; returns once `heartbeats` heartbeats have passed since.
+        /// </summary>
+        private static TestServer StartBusy(int heartbeats)
+        {
+            var server = new TestServer();
+            server.WaitFor("Instrumented");
+            server.Send("busytest sleep 30");
+            for (int i = 0; i < heartbeats; i++)
+            {
+                server.WaitFor("HEARTBEAT |");
+            }
+            return server;
+        }
+
         [Fact]
         public void LoadWritesTheMissingConfigurationWithDefaults()
         {
@@ -49,11 +64,7 @@ namespace ZBPerfWatchdog.Tests
         [Fact]
         public void HeartbeatRanksTheBusyPluginFirstAndGivesCoverage()
         {
-            using var server = new TestServer();
-            server.WaitFor("Instrumented");
-            server.Send("busytest sleep 30");
-            server.WaitFor("HEARTBEAT |");
-            server.WaitFor("HEARTBEAT |");
+            using TestServer server = StartBusy(heartbeats: 2);
             Assert.StartsWith("[ZBPerfWatchdog] HEARTBEAT cost per plugin (sorted): BusyPlugin: ", server.WaitFor("HEARTBEAT cost per plugin"));
             string coverage = server.WaitFor("HEARTBEAT coverage: ");
             Assert.True(int.Parse(coverage.Split(':')[1].Trim().Split('%')[0]) >= 50, coverage);
@@ -62,11 +73,7 @@ namespace ZBPerfWatchdog.Tests
         [Fact]
         public void HeartbeatEngineLineNamesThePhaseTheWorkRanIn()
         {
-            using var server = new TestServer();
-            server.WaitFor("Instrumented");
-            server.Send("busytest sleep 30");
-            server.WaitFor("HEARTBEAT |");
-            server.WaitFor("HEARTBEAT |");
+            using TestServer server = StartBusy(heartbeats: 2);
             Assert.StartsWith("[ZBPerfWatchdog] HEARTBEAT engine (ms/frame): Update (scripts): ", server.WaitFor("HEARTBEAT engine"));
         }
 
@@ -96,10 +103,7 @@ namespace ZBPerfWatchdog.Tests
         [Fact]
         public void LiveFiguresGiveTheCurrentWindowToAnotherPlugin()
         {
-            using var server = new TestServer();
-            server.WaitFor("Instrumented");
-            server.Send("busytest sleep 30");
-            server.WaitFor("HEARTBEAT |");
+            using TestServer server = StartBusy(heartbeats: 1);
             // Some frames into the next window.
             Thread.Sleep(500);
             server.Send("busytest live");
