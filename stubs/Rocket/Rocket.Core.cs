@@ -94,8 +94,8 @@ namespace Rocket.Core.Plugins
         internal override void LoadPlugin()
         {
             string name = GetType().Assembly.GetName().Name;
-            Configuration = new XMLFileAsset<T>(Path.Combine(Path.Combine("Plugins", name), name + ".configuration.xml"));
-            Load();
+            Configuration = new XMLFileAsset<T>(Path.Combine("Plugins", name, name + ".configuration.xml"));
+            base.LoadPlugin();
         }
     }
 
