@@ -30,7 +30,11 @@ namespace Rocket.Unturned
         public string[] Permissions;
     }
 
-    internal static class Server
+    /// <summary>
+    /// The server program; its behaviour carries out the console lines in its Update, as the
+    /// framework's main-thread work.
+    /// </summary>
+    internal sealed class Server : MonoBehaviour
     {
         private static readonly Dictionary<string, UnturnedPlayer> players = new();
         /// <summary>
@@ -42,24 +46,26 @@ namespace Rocket.Unturned
         private static void Main()
         {
             Level.load();
+            new GameObject(nameof(Server)).AddComponent<Server>();
             R.Plugins.LoadPlugins();
             new Thread(ReadConsole) { IsBackground = true }.Start();
             while (running)
             {
-                while (running && lines.TryTake(out string line))
+                PlayerLoop.RunFrame();
+            }
+        }
+
+        private void Update()
+        {
+            while (running && lines.TryTake(out string line))
+            {
+                try
                 {
-                    try
-                    {
-                        Handle(line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
-                    }
-                    catch (Exception ex)
-                    {
-                        Console.WriteLine($"Could not run '{line}': {ex.Message}");
-                    }
+                    Handle(line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
                 }
-                if (running)
+                catch (Exception ex)
                 {
-                    PlayerLoop.RunFrame();
+                    Console.WriteLine($"Could not run '{line}': {ex.Message}");
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace ZBPerfWatchdog.Tests
@@ -49,13 +50,15 @@ namespace ZBPerfWatchdog.Tests
         public void SpikeSuspectsArePlayersByTheirInputTimeBusiestFirst()
         {
             using TestServer server = StartWithPlayers();
-            // BusyPlugin's handler of a shot takes 5 ms of alice's input each time.
+            // BusyPlugin's handler of a shot takes 5 ms of alice's input each time; bob's throw rounds to 0 or 1 ms.
             server.Send("alice fire 5 1");
             server.Send("alice fire 5 1");
             server.Send("bob throw 5 1");
+            // Console lines run in the frame's Update, the queued input in a later frame's FixedUpdate.
+            Thread.Sleep(200);
             server.Send("busytest sleep 150");
             Assert.Matches(
-                new Regex(@"suspects \(PlayerInput\): alice \(76561198000000001\) [1-9]\d*ms @ \(10,0,5\) \| bob \(76561198000000002\) 0ms @ \(12,0,5\)$"),
+                new Regex(@"suspects \(PlayerInput\): alice \(76561198000000001\) [1-9]\d*ms @ \(10,0,5\) \| bob \(76561198000000002\) [01]ms @ \(12,0,5\)$"),
                 server.WaitFor("suspects (PlayerInput): "));
         }
 

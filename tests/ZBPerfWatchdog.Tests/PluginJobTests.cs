@@ -40,10 +40,10 @@ namespace ZBPerfWatchdog.Tests
         public void OtherPluginAndGameFrameMethodsAreTimedDespiteAMissingOptionalReference()
         {
             using var server = new TestServer();
-            // BusyPlugin: its two behaviours, the Harmony prefix and three delegate targets.
-            Assert.EndsWith("Instrumented 8 method(s) in 2 group(s): BusyPlugin(6), [Unturned](2)", server.WaitFor("Instrumented"));
+            // BusyPlugin: its two behaviours, the Harmony prefix and three delegate targets; the framework's console behaviour.
+            Assert.EndsWith("Instrumented 9 method(s) in 3 group(s): BusyPlugin(6), [Unturned](2), [Rocket](1)", server.WaitFor("Instrumented"));
             string cost = server.WaitFor("HEARTBEAT cost per plugin");
-            foreach (string timed in new[] { "BusyPlugin: ", "BusyPlugin/Ticker: ", "BusyPlugin/DamagePatch: ", "BusyPlugin/Handlers: ", "[Unturned]/Provider: " })
+            foreach (string timed in new[] { "BusyPlugin: ", "BusyPlugin/Ticker: ", "BusyPlugin/DamagePatch: ", "BusyPlugin/Handlers: ", "[Unturned]/Provider: ", "[Rocket]/Server: " })
             {
                 Assert.Contains(timed, cost);
             }
@@ -92,11 +92,11 @@ namespace ZBPerfWatchdog.Tests
             using var server = new TestServer();
             string instrumented = server.WaitFor("Instrumented");
             server.Send("busytest probe");
-            Assert.Equal("PROBE markers: 10 patches: 9", server.WaitFor("PROBE"));
+            Assert.Equal("PROBE markers: 10 patches: 10", server.WaitFor("PROBE"));
             server.Send("reload");
             Assert.Equal(instrumented, server.WaitFor("Instrumented"));
             server.Send("busytest probe");
-            Assert.Equal("PROBE markers: 10 patches: 9", server.WaitFor("PROBE"));
+            Assert.Equal("PROBE markers: 10 patches: 10", server.WaitFor("PROBE"));
             Assert.Equal("PROBE markers: 0 patches: 0", server.Shutdown().Last(l => l.StartsWith("PROBE")));
         }
 
