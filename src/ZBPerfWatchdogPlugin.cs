@@ -458,7 +458,7 @@ namespace ZBPerfWatchdog
                         }
 
                         // Abstract and extern methods have no body for Harmony to patch.
-                        if (!m.HasMethodBody())
+                        if (!SafeHasMethodBody(m))
                         {
                             continue;
                         }
@@ -624,7 +624,7 @@ namespace ZBPerfWatchdog
             foreach (string m in PerFrameMethods)
             {
                 MethodInfo mi = SafeGetMethod(t, m, true);
-                if (mi != null && mi.HasMethodBody() && QueuePatch(mi, t, group))
+                if (mi != null && SafeHasMethodBody(mi) && QueuePatch(mi, t, group))
                 {
                     any = true;
                 }
@@ -641,7 +641,7 @@ namespace ZBPerfWatchdog
             foreach (string name in targets)
             {
                 MethodInfo mi = SafeGetMethod(t, name, true);
-                if (mi != null && mi.HasMethodBody() && QueuePatch(mi, t, group))
+                if (mi != null && SafeHasMethodBody(mi) && QueuePatch(mi, t, group))
                 {
                     any = true;
                 }
@@ -772,6 +772,20 @@ namespace ZBPerfWatchdog
             }
 
             return t;
+        }
+
+        private static bool SafeHasMethodBody(MethodBase m)
+        {
+            try
+            {
+                return m.HasMethodBody();
+            }
+            catch
+            {
+                // A body whose local types are in a missing assembly cannot be read. It is queued
+                // anyway, so its failed patch is counted as skipped.
+                return true;
+            }
         }
 
         private static MethodInfo SafeGetMethod(Type t, string name, bool declaredOnly)
@@ -1150,7 +1164,7 @@ namespace ZBPerfWatchdog
                     pending = target != null &&
                               target.DeclaringType?.Assembly == owner &&
                               !target.IsAbstract &&
-                              target.HasMethodBody()
+                              SafeHasMethodBody(target)
                         ? target
                         : null;
                     return;

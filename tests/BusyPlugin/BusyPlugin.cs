@@ -103,6 +103,22 @@ namespace BusyPlugin
     {
     }
 
+    /// <summary>
+    /// Its Update has a local of the optional library's type, so that body cannot be read.
+    /// </summary>
+    public class OptionalUser : MonoBehaviour
+    {
+        private void Update()
+        {
+            OptionalLib.Feature feature = null;
+            if (BusyPlugin.SleepMs < 0)
+            {
+                feature = new OptionalLib.Feature();
+            }
+            GC.KeepAlive(feature);
+        }
+    }
+
     internal static class Probe
     {
         /// <summary>

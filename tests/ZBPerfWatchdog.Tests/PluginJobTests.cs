@@ -40,8 +40,10 @@ namespace ZBPerfWatchdog.Tests
         public void OtherPluginAndGameFrameMethodsAreTimedDespiteAMissingOptionalReference()
         {
             using var server = new TestServer();
-            // BusyPlugin: its two behaviours, the Harmony prefix and three delegate targets; the framework's console behaviour.
-            Assert.EndsWith("Instrumented 9 method(s) in 3 group(s): BusyPlugin(6), [Unturned](2), [Rocket](1)", server.WaitFor("Instrumented"));
+            // OptionalUser's Update is queued but cannot be patched.
+            server.WaitFor("[ZBPerfWatchdog] 1 method(s) could not be instrumented (skipped).");
+            // BusyPlugin: its three behaviours, the Harmony prefix and three delegate targets; the framework's console behaviour.
+            Assert.EndsWith("Instrumented 9 method(s) in 3 group(s): BusyPlugin(7), [Unturned](2), [Rocket](1)", server.WaitFor("Instrumented"));
             string cost = server.WaitFor("HEARTBEAT cost per plugin");
             foreach (string timed in new[] { "BusyPlugin: ", "BusyPlugin/Ticker: ", "BusyPlugin/DamagePatch: ", "BusyPlugin/Handlers: ", "[Unturned]/Provider: ", "[Rocket]/Server: " })
             {
