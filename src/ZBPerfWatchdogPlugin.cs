@@ -1675,6 +1675,9 @@ namespace ZBPerfWatchdog
             PlayerLoopProfiler.Stop();
 
             SlotTimers.Reset();
+            // Drops the per-type and PlayerInput totals, so a later Load starts from zero.
+            CollectTotals(true);
+            ResetPlayerBreakdown();
             patchedMethods.Clear();
             pendingPatches.Clear();
             lock (projectileLock)

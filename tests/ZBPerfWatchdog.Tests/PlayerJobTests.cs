@@ -63,6 +63,18 @@ namespace ZBPerfWatchdog.Tests
         }
 
         [Fact]
+        public void ReloadStartsThePlayersInputTimeFromZero()
+        {
+            using TestServer server = StartWithPlayers();
+            server.Send("alice fire 5 1");
+            Thread.Sleep(200);
+            server.Send("reload");
+            server.WaitFor("Instrumented");
+            server.Send("busytest sleep 150");
+            Assert.Matches(@"alice \(76561198000000001\) [01]ms @", server.WaitFor("suspects (PlayerInput): "));
+        }
+
+        [Fact]
         public void PerfscanRunsForPlayersWithThePermissionOnly()
         {
             using TestServer server = StartWithPlayers();
