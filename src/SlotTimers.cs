@@ -88,29 +88,29 @@ namespace ZBPerfWatchdog
                 for (int o = 0; o < owners.Count; o++)
                 {
                     int slot = baseSlot + o;
-                    TypeBuilder ownerType = module.DefineType("T" + slot, TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
+                    TypeBuilder timerType = module.DefineType("T" + slot, TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
 
                     // Harmony hands a prefix's out __state to the postfix's __state of the same
                     // patch. The prefix stores the start timestamp through that ref.
-                    MethodBuilder mp = ownerType.DefineMethod("Prefix", MethodAttributes.Public | MethodAttributes.Static, typeof(void), new[] { typeof(long).MakeByRefType() });
-                    mp.DefineParameter(1, ParameterAttributes.Out, "__state");
-                    ILGenerator g = mp.GetILGenerator();
-                    g.Emit(OpCodes.Ldarg_0);
-                    g.Emit(OpCodes.Call, TimestampMethod);
-                    g.Emit(OpCodes.Stind_I8);
-                    g.Emit(OpCodes.Ret);
+                    MethodBuilder prefix = timerType.DefineMethod("Prefix", MethodAttributes.Public | MethodAttributes.Static, typeof(void), new[] { typeof(long).MakeByRefType() });
+                    prefix.DefineParameter(1, ParameterAttributes.Out, "__state");
+                    ILGenerator prefixIL = prefix.GetILGenerator();
+                    prefixIL.Emit(OpCodes.Ldarg_0);
+                    prefixIL.Emit(OpCodes.Call, TimestampMethod);
+                    prefixIL.Emit(OpCodes.Stind_I8);
+                    prefixIL.Emit(OpCodes.Ret);
 
-                    MethodBuilder mq = ownerType.DefineMethod("Postfix", MethodAttributes.Public | MethodAttributes.Static, typeof(void), new[] { typeof(long) });
-                    mq.DefineParameter(1, ParameterAttributes.None, "__state");
-                    ILGenerator h = mq.GetILGenerator();
+                    MethodBuilder postfix = timerType.DefineMethod("Postfix", MethodAttributes.Public | MethodAttributes.Static, typeof(void), new[] { typeof(long) });
+                    postfix.DefineParameter(1, ParameterAttributes.None, "__state");
+                    ILGenerator postfixIL = postfix.GetILGenerator();
                     // The slot number is baked into the IL as a constant, so each owner's postfix
                     // always adds into its own slot.
-                    h.Emit(OpCodes.Ldc_I4, slot);
-                    h.Emit(OpCodes.Ldarg_0);
-                    h.Emit(OpCodes.Call, AddMethod);
-                    h.Emit(OpCodes.Ret);
+                    postfixIL.Emit(OpCodes.Ldc_I4, slot);
+                    postfixIL.Emit(OpCodes.Ldarg_0);
+                    postfixIL.Emit(OpCodes.Call, AddMethod);
+                    postfixIL.Emit(OpCodes.Ret);
 
-                    Type built = ownerType.CreateType();
+                    Type built = timerType.CreateType();
                     result[o] = (built.GetMethod("Prefix"), built.GetMethod("Postfix"));
                 }
                 // slotTypes grows only after every type is built. On failure it is unchanged,

@@ -687,10 +687,10 @@ namespace ZBPerfWatchdog
         {
             // Methods owned by PlayerInput are split off so they get PlayerInputPostfix, which
             // attributes time per player. Everything else gets a per-type timer.
-            List<(MethodInfo m, Type owner)> generic = pendingPatches
+            List<(MethodInfo m, Type owner)> perType = pendingPatches
                 .Where(p => p.owner != s_playerInputType)
                 .ToList();
-            List<(MethodInfo m, Type owner)> concrete = pendingPatches
+            List<(MethodInfo m, Type owner)> playerInput = pendingPatches
                 .Where(p => p.owner == s_playerInputType)
                 .ToList();
             pendingPatches.Clear();
@@ -698,8 +698,8 @@ namespace ZBPerfWatchdog
             int count = 0;
             int skipped = 0;
 
-            (MethodInfo timer, MethodInfo postfix)[] generated =
-                SlotTimers.CreateTimers(generic.Select(p => p.owner).ToList());
+            (MethodInfo prefix, MethodInfo postfix)[] generated =
+                SlotTimers.CreateTimers(perType.Select(p => p.owner).ToList());
             // A null result sends every method to the shared TimerPrefix/TimerPostfix pair instead
             // of per-type timers.
             if (generated == null)
@@ -714,13 +714,13 @@ namespace ZBPerfWatchdog
             var genericPostfix = new HarmonyMethod(
                 typeof(ZBPerfWatchdogPlugin).GetMethod(nameof(TimerPostfix), BindingFlags.Static | BindingFlags.NonPublic));
 
-            // generated[i] belongs to generic[i], so generic must keep the order and length it was
+            // generated[i] belongs to perType[i], so perType must keep the order and length it was
             // passed to CreateTimers with.
-            for (int i = 0; i < generic.Count; i++)
+            for (int i = 0; i < perType.Count; i++)
             {
                 bool ok = generated != null
-                    ? TryPatch(generic[i].m, new HarmonyMethod(generated[i].timer), new HarmonyMethod(generated[i].postfix))
-                    : TryPatch(generic[i].m, genericPrefix, genericPostfix);
+                    ? TryPatch(perType[i].m, new HarmonyMethod(generated[i].prefix), new HarmonyMethod(generated[i].postfix))
+                    : TryPatch(perType[i].m, genericPrefix, genericPostfix);
                 if (ok)
                 {
                     count++;
@@ -731,14 +731,14 @@ namespace ZBPerfWatchdog
                 }
             }
 
-            var concretePostfix = new HarmonyMethod(
+            var playerInputPostfix = new HarmonyMethod(
                 typeof(ZBPerfWatchdogPlugin).GetMethod(nameof(PlayerInputPostfix), BindingFlags.Static | BindingFlags.NonPublic));
 
             // The PlayerInput patches reuse TimerPrefix because PlayerInputPostfix reads the start
             // timestamp that TimerPrefix stores in __state.
-            foreach ((MethodInfo m, _) in concrete)
+            foreach ((MethodInfo m, _) in playerInput)
             {
-                if (TryPatch(m, genericPrefix, concretePostfix))
+                if (TryPatch(m, genericPrefix, playerInputPostfix))
                 {
                     count++;
                 }
@@ -890,13 +890,13 @@ namespace ZBPerfWatchdog
                     // the plugin references are recognised. Transpilers and reverse patches run
                     // once at patch time rather than per call, so they are excluded. The first
                     // matching attribute decides.
-                    string runtimeType = attr.GetType().Name;
-                    if (runtimeType is "HarmonyPrefix" or "HarmonyPostfix" or "HarmonyFinalizer")
+                    string attrName = attr.GetType().Name;
+                    if (attrName is "HarmonyPrefix" or "HarmonyPostfix" or "HarmonyFinalizer")
                     {
                         return true;
                     }
 
-                    if (runtimeType is "HarmonyTranspiler" or "HarmonyReversePatch")
+                    if (attrName is "HarmonyTranspiler" or "HarmonyReversePatch")
                     {
                         return false;
                     }
