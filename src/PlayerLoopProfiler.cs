@@ -117,12 +117,11 @@ namespace ZBPerfWatchdog
             var list = new List<PlayerLoopSystem>(system.subSystemList.Length + 4);
             foreach (PlayerLoopSystem sub in system.subSystemList)
             {
-                int index = PhaseIndex(sub.type);
-                if (index >= 0)
+                int phase = PhaseIndex(sub.type);
+                if (phase >= 0)
                 {
                     // Each closure captures its own phase index; the start and end markers of one
                     // phase share it.
-                    int phase = index;
                     list.Add(new PlayerLoopSystem
                     {
                         type = typeof(Marker),

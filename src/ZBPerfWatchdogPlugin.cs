@@ -254,7 +254,7 @@ namespace ZBPerfWatchdog
             // Harmony injects `parameters` by name, so it must match the parameter name of
             // DamageTool.explode. __state carries the timestamp set in ExplosionPrefix.
             double ms = (Stopwatch.GetTimestamp() - __state) * MsPerTick;
-            RecordExplosion(parameters.point, (ulong)parameters.killer.m_SteamID, parameters.damageRadius, ms);
+            RecordExplosion(parameters.point, parameters.killer.m_SteamID, parameters.damageRadius, ms);
         }
 
         /// <summary>
@@ -388,9 +388,6 @@ namespace ZBPerfWatchdog
 
         private void PatchEverything()
         {
-            int patchedMethodCount = 0;
-
-            List<string> groupNames = new();
             Dictionary<string, int> perGroup = new();
             void Count(string group)
             {
@@ -543,14 +540,13 @@ namespace ZBPerfWatchdog
                 }
             }
 
-            patchedMethodCount = ApplyPendingPatches();
+            int patchedMethodCount = ApplyPendingPatches();
 
             List<string> chunks = new();
             foreach (KeyValuePair<string, int> kv in perGroup)
             {
                 if (kv.Value > 0)
                 {
-                    groupNames.Add(kv.Key);
                     chunks.Add($"{kv.Key}({kv.Value})");
                 }
             }
@@ -558,7 +554,7 @@ namespace ZBPerfWatchdog
             // The per-group numbers count queued items, so they can exceed the instrumented total
             // when some patches fail.
             Logger.Log(
-                $"[ZBPerfWatchdog] Instrumented {patchedMethodCount} method(s) in {groupNames.Count} group(s): {string.Join(", ", chunks)}",
+                $"[ZBPerfWatchdog] Instrumented {patchedMethodCount} method(s) in {chunks.Count} group(s): {string.Join(", ", chunks)}",
                 ConsoleColor.Yellow);
             Logger.Log(
                 "[ZBPerfWatchdog] (number in parentheses = timed methods, including per-player components and event handlers)",
@@ -1127,9 +1123,8 @@ namespace ZBPerfWatchdog
             Module module = method.Module;
             Type[] typeArgs = SafeGenericArgs(method.DeclaringType);
             // Constructors are scanned too, since subscriptions written in them compile into
-            // constructor bodies.
-            MethodInfo asMethod = method as MethodInfo;
-            Type[] methodArgs = asMethod != null ? SafeGenericArgs(asMethod) : null;
+            // constructor bodies. A constructor has no generic arguments of its own, so it gets null.
+            Type[] methodArgs = SafeGenericArgs(method);
 
             MethodInfo pending = null;
 
@@ -1691,10 +1686,6 @@ namespace ZBPerfWatchdog
             }
 
             Instance = null;
-        }
-
-        public ZBPerfWatchdogPlugin()
-        {
         }
     }
 }
