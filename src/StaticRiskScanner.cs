@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using HarmonyLib;
 using Rocket.API;
+using Rocket.Core;
 using Rocket.Core.Logging;
 
 namespace ZBPerfWatchdog
@@ -55,7 +57,7 @@ namespace ZBPerfWatchdog
             Logger.Log("This measures RISK, not cost. Per-player cost only shows with players online (see HEARTBEAT).", ConsoleColor.DarkGray);
 
             var results = new List<(string Name, int Score, List<Finding> Findings)>();
-            foreach (IRocketPlugin plugin in Rocket.Core.R.Plugins.GetPlugins())
+            foreach (IRocketPlugin plugin in R.Plugins.GetPlugins())
             {
                 // Skips null entries and this plugin itself.
                 if (plugin == null || plugin.GetType() == typeof(ZBPerfWatchdogPlugin))
@@ -317,7 +319,7 @@ namespace ZBPerfWatchdog
             {
             }
 
-            Dictionary<short, System.Reflection.Emit.OpCode> opcodes = ZBPerfWatchdogPlugin.PublicOpcodeMap();
+            Dictionary<short, OpCode> opcodes = ZBPerfWatchdogPlugin.PublicOpcodeMap();
             int i = 0;
             while (i < il.Length)
             {
@@ -334,7 +336,7 @@ namespace ZBPerfWatchdog
                     code = il[i];
                     i++;
                 }
-                if (!opcodes.TryGetValue(code, out System.Reflection.Emit.OpCode op))
+                if (!opcodes.TryGetValue(code, out OpCode op))
                 {
                     // An unknown opcode has an unknown operand size, so scanning stops and keeps
                     // the calls found so far.
@@ -342,19 +344,19 @@ namespace ZBPerfWatchdog
                 }
                 switch (op.OperandType)
                 {
-                    case System.Reflection.Emit.OperandType.ShortInlineBrTarget:
-                    case System.Reflection.Emit.OperandType.ShortInlineI:
-                    case System.Reflection.Emit.OperandType.ShortInlineVar:
+                    case OperandType.ShortInlineBrTarget:
+                    case OperandType.ShortInlineI:
+                    case OperandType.ShortInlineVar:
                         i += 1;
                         break;
-                    case System.Reflection.Emit.OperandType.InlineVar:
+                    case OperandType.InlineVar:
                         i += 2;
                         break;
-                    case System.Reflection.Emit.OperandType.InlineI8:
-                    case System.Reflection.Emit.OperandType.InlineR:
+                    case OperandType.InlineI8:
+                    case OperandType.InlineR:
                         i += 8;
                         break;
-                    case System.Reflection.Emit.OperandType.InlineSwitch:
+                    case OperandType.InlineSwitch:
                         if (i + 4 > il.Length)
                         {
                             return result;
@@ -364,7 +366,7 @@ namespace ZBPerfWatchdog
                         // bytes.
                         i += 4 + 4 * count;
                         break;
-                    case System.Reflection.Emit.OperandType.InlineMethod:
+                    case OperandType.InlineMethod:
                         if (i + 4 > il.Length)
                         {
                             return result;
@@ -384,7 +386,7 @@ namespace ZBPerfWatchdog
                         {
                         }
                         break;
-                    case System.Reflection.Emit.OperandType.InlineNone:
+                    case OperandType.InlineNone:
                         break;
                     default:
                         // Every operand type not listed above is four bytes.
